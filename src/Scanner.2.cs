@@ -66,6 +66,7 @@ namespace Welraro.UsbScanner
             _progress = new ScanProgress();
             _progress.StartedAt = DateTime.Now;
             _progress.Phase = "正在建立文件索引";
+            _progress.Indexing = true;
 
             _report = new ScanReport();
             _report.Target = target;

@@ -8,6 +8,30 @@ using System.Windows.Forms;
 namespace Welraro.UsbScanner
 {
     /// <summary>
+    /// 风险级别。Values rise with severity, so levels compare with &lt; and &gt;=; the quarantine
+    /// index stores them as int.
+    /// </summary>
+    internal enum RiskLevel
+    {
+        Info,
+        Low,
+        Medium,
+        High,
+        Critical
+    }
+
+    /// <summary>
+    /// 用户对风险文件的处理状态。Pending comes first, so a new Threat is pending.
+    /// </summary>
+    internal enum ThreatAction
+    {
+        Pending,
+        Quarantined,
+        Ignored,
+        Failed
+    }
+
+    /// <summary>
     /// 扫描目标：可移动磁盘或任意本地文件夹。
     /// </summary>
     internal sealed class ScanTarget
@@ -465,7 +489,7 @@ namespace Welraro.UsbScanner
                 int count = 0;
                 for (int i = 0; i < Threats.Count; i++)
                 {
-                    if (Threats[i].Selected && Threats[i].Action == ThreatAction.None)
+                    if (Threats[i].Selected && Threats[i].Action == ThreatAction.Pending)
                     {
                         count++;
                     }
