@@ -30,7 +30,7 @@ namespace Welraro.UsbScanner
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             BackColor = Color.Transparent; Size = new Size(120, 38); Cursor = Cursors.Hand;
-            TabStop = false; AccessibleRole = AccessibleRole.PushButton;
+            TabStop = false;
         }
 
         protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); _hover = true; Invalidate(); }
