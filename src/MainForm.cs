@@ -1164,8 +1164,8 @@ namespace Welraro.UsbScanner
                 return;
             }
 
-            Hide();
             ShowInTaskbar = false;
+            Hide();
 
             if (_trayIcon != null)
             {

@@ -79,6 +79,41 @@ namespace Welraro.UsbScanner.Tests
             Assert.True(Directory.Exists(Path.Combine(dataRoot, "VirusDb")));
         }
 
+        /// <summary>
+        /// Whether the window server shows the form: Mono's Form.Visible stays false for a hidden
+        /// form whose recreated window the server maps again.
+        /// </summary>
+        private static bool OnScreen(Form form)
+        {
+            Type hwnd = typeof(Form).Assembly.GetType("System.Windows.Forms.Hwnd");
+            object window = hwnd.GetMethod("ObjectFromHandle", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { form.Handle });
+            return (bool)hwnd.GetProperty("Visible", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+        }
+
+        [Fact]
+        public void Tray_HideLeavesNoWindowASecondLaunchShowsItAndExitCloses()
+        {
+            using (MainForm form = new MainForm(_folder.Path, false, false))
+            {
+                form.Show();
+                Application.DoEvents();
+                typeof(MainForm).GetMethod("HideToTray", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                Application.DoEvents();
+                Assert.False(form.Visible);
+                Assert.False(form.ShowInTaskbar);
+                Assert.False(OnScreen(form));
+
+                Message show = Message.Create(form.Handle, Program.ShowMessageId, IntPtr.Zero, IntPtr.Zero);
+                typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { show });
+                Assert.True(form.Visible);
+                Assert.True(form.ShowInTaskbar);
+                Assert.True(OnScreen(form));
+
+                typeof(MainForm).GetMethod("RequestExit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                Assert.True(form.IsDisposed);
+            }
+        }
+
         [Fact]
         public void ScanFolder_QuickReportsEachSampleHighFirst_FullGoesDeeper()
         {
