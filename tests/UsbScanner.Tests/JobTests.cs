@@ -96,9 +96,7 @@ namespace Welraro.UsbScanner.Tests
             using (MainForm form = new MainForm(_folder.Path, false, false))
             {
                 form.Show();
-                Application.DoEvents();
                 typeof(MainForm).GetMethod("HideToTray", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
-                Application.DoEvents();
                 Assert.False(form.Visible);
                 Assert.False(form.ShowInTaskbar);
                 Assert.False(OnScreen(form));
