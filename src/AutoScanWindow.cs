@@ -403,7 +403,7 @@ namespace Welraro.UsbScanner
             if (risky)
             {
                 int n = _report == null || _report.Threats == null ? 0 : _report.Threats.Count;
-                string message = _report != null && _report.Cancelled
+                string message = _report != null && (_report.Cancelled || !_report.Completed)
                     ? "检测未完成，U 盘可能仍存在未知风险。\r\n\r\n是否仍然打开？"
                     : "检测发现 " + n + " 个风险文件。\r\n\r\n直接打开 U 盘可能运行到伪装程序，是否仍要打开？";
                 DialogResult r = MessageBox.Show(this, message, "打开 U 盘", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);

@@ -348,10 +348,10 @@ namespace Welraro.UsbScanner
             try
             {
                 System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                using (Stream stream = assembly.GetManifestResourceStream(name))
-                {
-                    if (stream != null) existing = System.Drawing.Image.FromStream(stream);
-                }
+                // The stream is not disposed: GDI+ reads from it for as long as the cached image
+                // lives.
+                Stream stream = assembly.GetManifestResourceStream(name);
+                if (stream != null) existing = System.Drawing.Image.FromStream(stream);
             }
             catch { }
             Images[name] = existing;

@@ -1679,8 +1679,16 @@ namespace Welraro.UsbScanner
             _autoScanWindow.Activate();
         }
 
+        /// <summary>
+        /// A card click during a scan is ignored, because the worker reads _selectedTarget and
+        /// the stop button must stay enabled.
+        /// </summary>
         private void SelectTarget(ScanTarget target)
         {
+            if (_busy)
+            {
+                return;
+            }
             _selectedTarget = target;
             for (int i = 0; i < _driveCards.Count; i++)
             {

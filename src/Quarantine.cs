@@ -177,7 +177,16 @@ namespace Welraro.UsbScanner
             entry.SourceLabel = sourceLabel;
 
             _entries.Add(entry);
-            Save();
+            try { Save(); }
+            catch (Exception ex)
+            {
+                // Without an index entry the stored file would be lost to the list, so it goes
+                // back to where it came from.
+                _entries.Remove(entry);
+                try { File.Move(storedPath, sourcePath); } catch { }
+                error = "无法写入隔离索引：" + ex.Message;
+                return null;
+            }
             return entry;
         }
 
@@ -349,41 +358,37 @@ namespace Welraro.UsbScanner
         }
 
         /// <summary>
-        /// Writes to index.dat.tmp and then swaps it in, so a failed write leaves the previous
-        /// index untouched. The field order must match Load exactly.
+        /// Writes to index.dat.tmp and then swaps it in, so a failed write throws and leaves the
+        /// previous index untouched. The field order must match Load exactly.
         /// </summary>
         private void Save()
         {
-            try
+            Directory.CreateDirectory(_root);
+            string tempPath = _indexPath + ".tmp";
+            using (FileStream fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (BinaryWriter writer = new BinaryWriter(fs, Encoding.UTF8))
             {
-                Directory.CreateDirectory(_root);
-                string tempPath = _indexPath + ".tmp";
-                using (FileStream fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
-                using (BinaryWriter writer = new BinaryWriter(fs, Encoding.UTF8))
+                writer.Write(Magic);
+                writer.Write(1);
+                writer.Write(_entries.Count);
+                for (int i = 0; i < _entries.Count; i++)
                 {
-                    writer.Write(Magic);
-                    writer.Write(1);
-                    writer.Write(_entries.Count);
-                    for (int i = 0; i < _entries.Count; i++)
-                    {
-                        QuarantineEntry e = _entries[i];
-                        // Nulls are written as empty strings because BinaryWriter.Write(string)
-                        // throws on null.
-                        writer.Write(e.Id ?? "");
-                        writer.Write(e.OriginalPath ?? "");
-                        writer.Write(e.StoredName ?? "");
-                        writer.Write(e.ThreatName ?? "");
-                        writer.Write((int)e.Risk);
-                        writer.Write(e.Size);
-                        writer.Write(e.Sha256 ?? "");
-                        writer.Write(e.QuarantinedAt.ToBinary());
-                        writer.Write(e.SourceLabel ?? "");
-                    }
+                    QuarantineEntry e = _entries[i];
+                    // Nulls are written as empty strings because BinaryWriter.Write(string)
+                    // throws on null.
+                    writer.Write(e.Id ?? "");
+                    writer.Write(e.OriginalPath ?? "");
+                    writer.Write(e.StoredName ?? "");
+                    writer.Write(e.ThreatName ?? "");
+                    writer.Write((int)e.Risk);
+                    writer.Write(e.Size);
+                    writer.Write(e.Sha256 ?? "");
+                    writer.Write(e.QuarantinedAt.ToBinary());
+                    writer.Write(e.SourceLabel ?? "");
                 }
-                if (File.Exists(_indexPath)) File.Delete(_indexPath);
-                File.Move(tempPath, _indexPath);
             }
-            catch { }
+            if (File.Exists(_indexPath)) File.Delete(_indexPath);
+            File.Move(tempPath, _indexPath);
         }
     }
 }

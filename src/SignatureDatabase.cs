@@ -144,7 +144,7 @@ namespace Welraro.UsbScanner
                 "脚本试图创建或改写 autorun.inf，常见于 U 盘自动运行型病毒。",
                 new[] { ".vbs", ".vbe", ".js", ".jse", ".wsf", ".wsh" },
                 new[] { "autorun.inf" },
-                new[] { "write", "create", "open", "run" }));
+                new[] { "write", "create", "open", ".run" }));
 
             AddRule(new ContentRule("Trojan.PowerShell.Downloader", RiskLevel.High,
                 "PowerShell 脚本包含下载与执行指令，可能从网络获取恶意程序。",

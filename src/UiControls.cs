@@ -17,6 +17,8 @@ namespace Welraro.UsbScanner
             // because Windows Forms throws on a transparent BackColor otherwise.
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor |
                      ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // OnMouseUp raises Click, so the base class must not raise it a second time.
+            SetStyle(ControlStyles.StandardClick, false);
             BackColor = Color.Transparent;
             Size = new Size(38, 28);
             Cursor = Cursors.Hand;
@@ -71,6 +73,8 @@ namespace Welraro.UsbScanner
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor |
                      ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // OnMouseUp raises Click, so the base class must not raise it a second time.
+            SetStyle(ControlStyles.StandardClick, false);
             BackColor = Color.Transparent;
             Font = Theme.F(9.8f);
             Cursor = Cursors.Hand;
@@ -168,6 +172,8 @@ namespace Welraro.UsbScanner
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor |
                      ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // OnMouseUp raises Click, so the base class must not raise it a second time.
+            SetStyle(ControlStyles.StandardClick, false);
             BackColor = Color.Transparent;
             Size = new Size(198, 78);
             Cursor = Cursors.Hand;
@@ -261,6 +267,8 @@ namespace Welraro.UsbScanner
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor |
                      ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            // OnMouseUp raises Click, so the base class must not raise it a second time.
+            SetStyle(ControlStyles.StandardClick, false);
             BackColor = Color.Transparent;
             Size = new Size(158, 54);
             Cursor = Cursors.Hand;

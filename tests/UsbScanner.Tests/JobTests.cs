@@ -138,6 +138,23 @@ namespace Welraro.UsbScanner.Tests
             Assert.False(report.Completed);
             Assert.Equal(1, report.ThreatCount);
             Assert.False(scanner.IsRunning);
+
+            // A click on the target's card during a scan is raised once and leaves the stop
+            // button enabled.
+            using (MainForm form = new MainForm(root, false, false))
+            {
+                form.Show();
+                typeof(MainForm).GetMethod("StartScan", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(bool) }, null).Invoke(form, new object[] { false });
+                Control card = ((List<DriveCard>)Field(form, "_driveCards")).Single();
+                int clicks = 0;
+                card.Click += delegate { clicks++; };
+                MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+                IntPtr point = (IntPtr)((10 << 16) | 10);
+                wndProc.Invoke(card, new object[] { Message.Create(card.Handle, 0x0201, (IntPtr)1, point) });
+                wndProc.Invoke(card, new object[] { Message.Create(card.Handle, 0x0202, IntPtr.Zero, point) });
+                Assert.Equal(1, clicks);
+                Assert.True(((Control)Field(form, "_scanButton")).Enabled);
+            }
         }
 
         [Fact]
@@ -147,6 +164,14 @@ namespace Welraro.UsbScanner.Tests
             Threat threat = report.Threats.Single(t => t.ThreatName == "Suspicious.DoubleExtension");
             QuarantineStore store = new QuarantineStore(Path.Combine(_data.Path, "q"));
             string error;
+            // While the index cannot be written, the file stays where it was and the error says so.
+            string blocked = Directory.CreateDirectory(Path.Combine(store.RootPath, "index.dat.tmp")).FullName;
+            Assert.Null(store.Add(threat, out error));
+            Assert.Contains("隔离索引", error);
+            Assert.True(File.Exists(threat.FilePath));
+            Assert.Equal(0, store.Count);
+            Directory.Delete(blocked);
+
             QuarantineEntry entry = store.Add(threat, out error);
 
             Assert.Null(error);
@@ -190,6 +215,9 @@ namespace Welraro.UsbScanner.Tests
             Assert.Equal("c", File.ReadAllText(Path.Combine(elsewhere, "lost.exe")));
 
             string stored = entries["Test.drop"].StoredPath(root);
+            string blocked = Directory.CreateDirectory(Path.Combine(root, "index.dat.tmp")).FullName;
+            Assert.False(store.Delete(entries["Test.drop"], out error));
+            Directory.Delete(blocked);
             Assert.True(store.Delete(entries["Test.drop"], out error));
             Assert.False(File.Exists(stored));
             Assert.Equal(0, new QuarantineStore(root).Count);
