@@ -1,671 +1,613 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows.Forms;
 
 namespace Welraro.UsbScanner
 {
     /// <summary>
-    /// 风险级别。Values rise with severity, so levels compare with &lt; and &gt;=; the quarantine
-    /// index stores them as int.
+    /// 优盘扫描引擎。
     /// </summary>
-    internal enum RiskLevel
+    internal sealed class Scanner
     {
-        Info,
-        Low,
-        Medium,
-        High,
-        Critical
-    }
+        private readonly SignatureDatabase _database;
+        private readonly ScanOptions _options;
+        private readonly Action<Threat> _onThreat;
+        /// <summary>
+        /// Cancel may be called while Scan runs on another thread; volatile makes the flag visible
+        /// to the polling loops without a lock.
+        /// </summary>
+        private volatile bool _cancelled;
+        private ScanReport _report;
 
-    /// <summary>
-    /// 用户对风险文件的处理状态。Pending comes first, so a new Threat is pending.
-    /// </summary>
-    internal enum ThreatAction
-    {
-        Pending,
-        Quarantined,
-        Ignored,
-        Failed
-    }
+        private readonly List<FileCandidate> _files = new List<FileCandidate>();
+        /// <summary>
+        /// A new object is created for each Scan, so a caller still holding an earlier Progress
+        /// keeps reading that run's figures.
+        /// </summary>
+        private ScanProgress _progress = new ScanProgress();
 
-    /// <summary>
-    /// 扫描目标：可移动磁盘或任意本地文件夹。
-    /// </summary>
-    internal sealed class ScanTarget
-    {
-        public string RootPath;
-        public string DisplayName;
-        public string DriveLetter;
-        public string VolumeLabel;
-        public string FileSystem;
-        public bool IsRemovable;
-        public bool IsFolder;
-        public long TotalSize;
-        public long FreeSpace;
+        public Scanner(SignatureDatabase database, ScanOptions options, Action<Threat> onThreat)
+        {
+            _database = database;
+            _options = options;
+            _onThreat = onThreat;
+        }
+
+        public ScanProgress Progress { get { return _progress; } }
+        public ScanReport Report { get { return _report; } }
+        public bool IsRunning { get; private set; }
+
+        public void Cancel()
+        {
+            _cancelled = true;
+        }
+
+        private struct DirItem
+        {
+            public string Path;
+            public int Depth;
+            public DirItem(string path, int depth) { Path = path; Depth = depth; }
+        }
 
         /// <summary>
-        /// The ratio is 0 when the size is unknown, which covers folders and drives whose size
-        /// could not be read. Otherwise it is clamped to [0, 1]. For example, total 100 and free 25
-        /// give 0.75.
+        /// Runs one scan synchronously and always returns a report. Failures go into Report.Error
+        /// instead of being thrown, and the finally block fills in the totals even after a
+        /// cancellation or an exception.
         /// </summary>
-        public double UsedRatio
+        public ScanReport Scan(ScanTarget target)
         {
-            get
-            {
-                if (TotalSize <= 0)
-                {
-                    return 0;
-                }
-                return Math.Max(0, Math.Min(1, (double)(TotalSize - FreeSpace) / (double)TotalSize));
-            }
-        }
+            IsRunning = true;
+            _cancelled = false;
+            _files.Clear();
+            _progress = new ScanProgress();
+            _progress.StartedAt = DateTime.Now;
+            _progress.Phase = "正在建立文件索引";
+            _progress.Indexing = true;
 
-        public string CapacityText
-        {
-            get
-            {
-                // A drive whose size read failed also has TotalSize 0, so it shows the folder text
-                // here too.
-                if (TotalSize <= 0)
-                {
-                    return "指定文件夹";
-                }
-                return Theme.FormatSize(TotalSize) + " · 剩余 " + Theme.FormatSize(FreeSpace);
-            }
-        }
+            _report = new ScanReport();
+            _report.Target = target;
+            _report.Options = _options;
+            _report.StartedAt = DateTime.Now;
 
-        public static ScanTarget FromDrive(DriveInfo drive)
-        {
-            ScanTarget target = new ScanTarget();
-            target.RootPath = drive.RootDirectory.FullName;
-            // Name looks like "E:\", so the first two characters give "E:".
-            target.DriveLetter = drive.Name.Substring(0, 2).ToUpperInvariant();
-            target.VolumeLabel = string.IsNullOrEmpty(drive.VolumeLabel) ? "可移动磁盘" : drive.VolumeLabel;
-            target.DisplayName = target.VolumeLabel + " (" + target.DriveLetter + ")";
-            target.FileSystem = string.IsNullOrEmpty(drive.DriveFormat) ? "未知格式" : drive.DriveFormat;
-            target.IsRemovable = true;
-            target.IsFolder = false;
-            // TotalSize can throw, for example when the drive is not ready or is ejected mid-read.
-            // Zero is then kept, and UsedRatio and CapacityText treat it as unknown.
+            Stopwatch sw = Stopwatch.StartNew();
             try
             {
-                target.TotalSize = drive.TotalSize;
-                target.FreeSpace = drive.TotalFreeSpace;
+                if (!Directory.Exists(target.RootPath))
+                {
+                    _report.Error = "扫描目录不存在或已被拔出。";
+                    return _report;
+                }
+
+                BuildIndex(target.RootPath);
+                // Reaching MaxFiles does not stop the scan here; the partial index is still
+                // scanned and LimitReached is reported.
+                if (_cancelled || _report.Error != null)
+                    return _report;
+
+                _progress.Phase = "正在扫描";
+                _progress.Indexing = false;
+
+                ScanFiles(target);
             }
-            catch
+            catch (Exception ex)
             {
-                target.TotalSize = 0;
-                target.FreeSpace = 0;
+                _report.Error = "扫描过程中出现异常：" + ex.Message;
             }
-            return target;
-        }
-
-        public static ScanTarget FromFolder(string folder)
-        {
-            // GetFullPath resolves relative input against the current directory and throws on a
-            // malformed path. Sizes stay 0 for folders.
-            string fullPath = Path.GetFullPath(folder);
-            DirectoryInfo info = new DirectoryInfo(fullPath);
-            ScanTarget target = new ScanTarget();
-            target.RootPath = fullPath;
-            target.DriveLetter = "文件夹";
-            target.VolumeLabel = string.IsNullOrEmpty(info.Name) ? fullPath : info.Name;
-            target.DisplayName = target.VolumeLabel;
-            target.FileSystem = "指定文件夹";
-            target.IsRemovable = false;
-            target.IsFolder = true;
-            return target;
-        }
-    }
-
-    /// <summary>
-    /// 将检测到的技术名称转换为面向普通用户的简明风险描述。
-    /// </summary>
-    internal static class DetectionText
-    {
-        /// <summary>
-        /// Known technical names map to short user-facing text. For any other name the last
-        /// dot-separated segment is returned, so "Trojan.JS.Dropper" gives "Dropper". A name with
-        /// no dot or a trailing dot is returned whole.
-        /// </summary>
-        public static string Friendly(string name)
-        {
-            if (string.IsNullOrEmpty(name))
+            finally
             {
-                return "可疑文件";
-            }
+                sw.Stop();
+                _report.FinishedAt = DateTime.Now;
+                _report.FilesScanned = _progress.FilesScanned;
+                _report.Directories = _progress.Directories;
+                _report.Skipped = _progress.Skipped;
+                _report.TotalFiles = _progress.TotalFiles;
+                _report.BytesScanned = _progress.BytesScanned;
+                _report.Cancelled = _cancelled;
+                // A run that stopped at MaxFiles still counts as completed; LimitReached tells it
+                // apart.
+                _report.Completed = !_cancelled && _report.Error == null;
+                _report.LimitReached = _progress.LimitReached;
+                _report.Threats.Sort(CompareThreats);
 
-            switch (name)
-            {
-                case "Worm.Autorun.USB": return "U盘自动运行配置";
-                case "Suspicious.Autorun": return "自动运行配置";
-                case "Worm.VBS.USBSpread": return "U盘蠕虫脚本";
-                case "Worm.VBS.AutorunWriter": return "自动运行写入脚本";
-                case "Trojan.PowerShell.Downloader": return "PowerShell 下载器";
-                case "HackTool.PowerShell.Encoded": return "隐藏 PowerShell 命令";
-                case "Trojan.Script.WScriptRun": return "脚本启动器";
-                case "Trojan.HTA.Launcher": return "HTA 启动器";
-                case "Worm.BAT.USBSpread": return "批处理传播脚本";
-                case "Trojan.BAT.Downloader": return "批处理下载器";
-                case "Document.Macro.AutoExec": return "宏自动执行";
-                case "Persistence.Registry.Run": return "开机启动项";
-                case "Suspicious.Base64.Payload": return "编码载荷";
-                case "Suspicious.SystemFileOnUsb": return "系统文件同名伪装";
-                case "Suspicious.DoubleExtension": return "双扩展名伪装";
-                case "Suspicious.LureName": return "诱导性文件名";
-                case "Suspicious.HiddenExecutable": return "隐藏可执行文件";
-                case "Suspicious.HiddenAutorun": return "隐藏自动运行配置";
-                case "Trojan.LNK.Launcher": return "可疑快捷方式";
-                case "Archive.SuspiciousEntry": return "压缩包内可疑文件";
-                case "Test.EICAR": return "EICAR 测试文件";
-                case "Test.SafeSample": return "无害自检样本";
-                case "Test.ExternalHash": return "外部哈希样本";
-                case "Test.Quarantine": return "隔离测试样本";
+                _progress.Completed = true;
+                _progress.Cancelled = _cancelled;
+                _progress.Phase = _cancelled ? "扫描已停止" :
+                    (_report.Error == null ? "扫描完成" : "扫描异常");
+                if (_report.Threats.Count == 0 && _report.Error == null && !_cancelled)
+                    _progress.Phase = "扫描完成，未发现风险";
+                IsRunning = false;
             }
-
-            int dot = name.LastIndexOf('.');
-            if (dot >= 0 && dot < name.Length - 1)
-            {
-                return name.Substring(dot + 1);
-            }
-            return name;
+            return _report;
         }
-    }
-
-    /// <summary>
-    /// 单个检测结果的标准化描述。
-    /// </summary>
-    internal sealed class Detection
-    {
-        public string Name;
-        public string DisplayName;
-        public string Description;
-        public RiskLevel Risk;
-        public string Engine;
-
-        public Detection(string name, RiskLevel risk, string description, string engine)
-        {
-            Name = name;
-            // DisplayName is computed once here. Later changes to Name do not update it.
-            DisplayName = DetectionText.Friendly(name);
-            Risk = risk;
-            Description = description;
-            Engine = engine;
-        }
-    }
-
-    /// <summary>
-    /// 发现的可疑文件信息。
-    /// </summary>
-    internal sealed class Threat
-    {
-        public string FilePath;
-        public string RelativePath;
-        public string FileName;
-        public string DirectoryName;
-        public string Extension;
-        public long FileSize;
-        public DateTime Modified;
-        public FileAttributes Attributes;
-        public string Sha256;
-        public string SourceLabel;
-        public RiskLevel Risk;
-        public string ThreatName;
-        public string Category;
-        public string Description;
-        public bool Selected;
-        public ThreatAction Action;
-        public string ActionNote;
-        public List<Detection> Detections = new List<Detection>();
 
         /// <summary>
-        /// detections must not be null. Duplicates by name, ignoring case, are dropped, and the
-        /// first occurrence is kept.
+        /// Sorts by Risk descending (b is compared to a), then by path ascending ignoring case, so
+        /// every High threat comes before any Medium one.
         /// </summary>
-        public Threat(string path, List<Detection> detections, FileInfo file, string sourceLabel)
+        private static int CompareThreats(Threat a, Threat b)
         {
-            FilePath = path;
-            RelativePath = Path.GetFileName(path);
-            FileName = Path.GetFileName(path);
-            DirectoryName = Path.GetDirectoryName(path);
-            Extension = Path.GetExtension(path);
-            if (file != null)
+            int r = ((int)b.Risk).CompareTo((int)a.Risk);
+            if (r != 0) return r;
+            return string.Compare(a.FilePath, b.FilePath, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Walks depth-first with an explicit stack, so a deep folder tree cannot overflow the call
+        /// stack. A directory whose attributes or files cannot be read adds one to Skipped, and the
+        /// walk continues.
+        /// </summary>
+        private void BuildIndex(string root)
+        {
+            Stack<DirItem> stack = new Stack<DirItem>();
+            stack.Push(new DirItem(root, 0));
+            int dirCount = 0;
+
+            while (stack.Count > 0)
             {
-                // Reading size, time or attributes can throw if the file vanished or is locked.
-                // The defaults are then kept.
+                if (_cancelled) return;
+                DirItem item = stack.Pop();
+
+                DirectoryInfo dir = new DirectoryInfo(item.Path);
+                FileAttributes attr;
+                try { attr = dir.Attributes; }
+                catch { _progress.Skipped++; continue; }
+                if ((attr & FileAttributes.ReparsePoint) != 0) continue; // 跳过符号链接/联接
+                if (IsExcluded(item.Path)) continue;
+
+                dirCount++;
+                _progress.Directories = dirCount;
+                // The path and file total are refreshed only when the low four bits are zero, i.e.
+                // at directory counts 16, 32, 48 and so on.
+                if ((dirCount & 0x0F) == 0)
+                {
+                    _progress.CurrentPath = item.Path;
+                    _progress.TotalFiles = _files.Count;
+                }
+
                 try
                 {
-                    FileSize = file.Length;
-                    Modified = file.LastWriteTime;
-                    Attributes = file.Attributes;
+                    foreach (string fp in Directory.EnumerateFiles(item.Path))
+                    {
+                        if (_cancelled) return;
+                        if (IsExcluded(fp)) continue;
+                        // Hitting the limit ends the whole walk, not just this directory, so
+                        // folders still on the stack stay unindexed.
+                        if (_files.Count >= _options.MaxFiles)
+                        {
+                            _progress.LimitReached = true;
+                            return;
+                        }
+                        // Depth is the depth of the containing folder, so files directly under the
+                        // root get 0.
+                        _files.Add(new FileCandidate { Path = fp, Depth = item.Depth });
+                    }
+                }
+                catch { _progress.Skipped++; }
+
+                // Deep ignores MaxDepth. Otherwise children are queued only below MaxDepth: with
+                // MaxDepth 2, files at depths 0, 1 and 2 are indexed but nothing deeper.
+                if (_options.Deep || item.Depth < _options.MaxDepth)
+                {
+                    try
+                    {
+                        foreach (string dp in Directory.EnumerateDirectories(item.Path))
+                        {
+                            if (_cancelled) return;
+                            string name = Path.GetFileName(dp);
+                            // These system folders are skipped at every level, not only at the
+                            // root.
+                            if (string.Equals(name, "System Volume Information", StringComparison.OrdinalIgnoreCase)) continue;
+                            if (string.Equals(name, "$RECYCLE.BIN", StringComparison.OrdinalIgnoreCase)) continue;
+
+                            // 跳过符号联接
+                            try
+                            {
+                                // Reparse points are also filtered before pushing, so junctions
+                                // are never queued. A folder whose attributes cannot be read is
+                                // dropped here without adding to Skipped.
+                                FileAttributes fa = File.GetAttributes(dp);
+                                if ((fa & FileAttributes.ReparsePoint) != 0) continue;
+                            }
+                            catch { continue; }
+
+                            stack.Push(new DirItem(dp, item.Depth + 1));
+                        }
+                    }
+                    catch { }
+                    _progress.TotalFiles = _files.Count;
+                }
+            }
+            _progress.TotalFiles = _files.Count;
+        }
+
+        // 排除项按完整路径比较；同时判断路径本身和其下级内容
+        private bool IsExcluded(string path)
+        {
+            if (_options.ExcludedPaths == null) return false;
+            string fullPath;
+            // A path that cannot be normalized is treated as not excluded.
+            try { fullPath = Path.GetFullPath(path); }
+            catch { return false; }
+
+            for (int i = 0; i < _options.ExcludedPaths.Count; i++)
+            {
+                string ex = _options.ExcludedPaths[i];
+                if (string.IsNullOrEmpty(ex)) continue;
+                try
+                {
+                    // The trailing backslash makes an exclusion of D:\Temp match D:\Temp\x but not
+                    // D:\Temp2; the equality test covers the excluded folder itself.
+                    string exFull = Path.GetFullPath(ex).TrimEnd('\\') + "\\";
+                    if (fullPath.StartsWith(exFull, StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(fullPath.TrimEnd('\\'), exFull.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                        return true;
+                }
+                catch { }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// A failure on one file adds to Skipped and never stops the loop. FilesScanned counts
+        /// every attempted file, including skipped ones.
+        /// </summary>
+        private void ScanFiles(ScanTarget target)
+        {
+            for (int i = 0; i < _files.Count; i++)
+            {
+                if (_cancelled) break;
+                FileCandidate c = _files[i];
+                _progress.CurrentPath = c.Path;
+                try
+                {
+                    ScanFile(c, target);
                 }
                 catch
                 {
+                    _progress.Skipped++;
+                }
+                _progress.FilesScanned = i + 1;
+
+                // Fires at i = 0, 32, 64 and so on.
+                if ((i & 0x1F) == 0)
+                    _progress.TotalFiles = _files.Count;
+            }
+
+            _progress.FilesScanned = Math.Min(_progress.FilesScanned, _files.Count);
+            _progress.TotalFiles = _files.Count;
+        }
+
+        /// <summary>
+        /// Gathers detections from the name, a content prefix, the hash and ZIP entries. A Threat
+        /// is recorded and the callback raised only if at least one detection survives
+        /// de-duplication by name.
+        /// </summary>
+        private void ScanFile(FileCandidate candidate, ScanTarget target)
+        {
+            FileInfo fi = new FileInfo(candidate.Path);
+            if (!fi.Exists)
+            {
+                _progress.Skipped++;
+                return;
+            }
+
+            FileAttributes attr;
+            long size;
+            DateTime modified;
+            try
+            {
+                attr = fi.Attributes;
+                size = fi.Length;
+                modified = fi.LastWriteTime;
+            }
+            catch
+            {
+                _progress.Skipped++;
+                return;
+            }
+            // Counts the full file size before any read, so BytesScanned is the size of the files
+            // examined, not the bytes actually read.
+            _progress.BytesScanned += size;
+
+            string ext = Path.GetExtension(candidate.Path).ToLowerInvariant();
+            string name = fi.Name;
+            List<Detection> detections = _database.AnalyzeName(name, candidate.Path, candidate.Depth, attr);
+
+            // 文件内容分析：需要读取文件头
+            byte[] content = null;
+            string text = null;
+            bool isAutorun = string.Equals(name, "autorun.inf", StringComparison.OrdinalIgnoreCase);
+            bool isLnk = string.Equals(ext, ".lnk", StringComparison.OrdinalIgnoreCase);
+
+            // autorun.inf gets content analysis whatever its extension; a .lnk reaches
+            // AnalyzeShortcut only if IsContentCandidate accepts ".lnk".
+            bool needContent = _database.IsContentCandidate(ext) || isAutorun;
+            if (needContent && size > 0)
+            {
+                // Only the first MaxContentBytes are read; with a 1 MiB limit, a 5 MiB file
+                // contributes just its first 1 MiB.
+                int readLimit = (int)Math.Min(size, _options.MaxContentBytes);
+                content = ReadPrefix(candidate.Path, readLimit);
+                if (content != null && content.Length > 0)
+                {
+                    text = DecodeText(content);
+                    if (isAutorun)
+                        AddAll(detections, _database.AnalyzeAutorun(text));
+                    else if (isLnk)
+                        AddAll(detections, _database.AnalyzeShortcut(text));
+                    else
+                        AddAll(detections, _database.AnalyzeContent(ext, text));
                 }
             }
-            SourceLabel = sourceLabel;
 
-            for (int i = 0; i < detections.Count; i++)
+            // 已知病毒哈希
+            string sha256 = null;
+            bool needHash = _database.IsHashCandidate(ext) && size <= _options.MaxHashBytes;
+            if (needHash)
             {
-                bool duplicate = false;
-                for (int j = 0; j < Detections.Count; j++)
+                // A failure here drops only the hash check; the other detections still stand, and
+                // sha256 may stay null.
+                try
                 {
-                    if (string.Equals(Detections[j].Name, detections[i].Name, StringComparison.OrdinalIgnoreCase))
+                    // If the prefix already holds the whole file, it is hashed in memory instead
+                    // of reopening the file.
+                    if (content != null && content.Length == size)
                     {
-                        duplicate = true;
+                        using (SHA256 sha = SHA256.Create())
+                            sha256 = ToHex(sha.ComputeHash(content));
+                    }
+                    else
+                    {
+                        sha256 = HashFile(candidate.Path);
+                    }
+
+                    HashSignature matched;
+                    if (_database.LookupHash(sha256, out matched))
+                    {
+                        AddAll(detections, new List<Detection>
+                        {
+                            new Detection(matched.Name, matched.Risk, matched.Description, "哈希特征")
+                        });
+                    }
+                }
+                catch { }
+            }
+
+            // 压缩包内部分析
+            if (_options.ScanArchives && string.Equals(ext, ".zip", StringComparison.OrdinalIgnoreCase)
+                && content != null && size <= 64L * 1024 * 1024)
+            {
+                // Runs only when content was read for this file, which requires .zip to be a
+                // content candidate and a non-empty file of at most 64 MiB.
+                AddAll(detections, InspectArchive(candidate.Path));
+            }
+
+            if (detections.Count == 0) return;
+
+            Threat threat = new Threat(candidate.Path, detections, fi, target.DisplayName);
+            threat.RelativePath = MakeRelativePath(target.RootPath, candidate.Path);
+            threat.Sha256 = sha256;
+            threat.Modified = modified;
+            threat.Attributes = attr;
+            threat.FileSize = size;
+
+            _report.Threats.Add(threat);
+            _progress.ThreatCount = _report.Threats.Count;
+
+            if (_onThreat != null)
+            {
+                // Exceptions from the callback are swallowed, so a handler failure neither aborts
+                // the scan nor marks the file as skipped.
+                try { _onThreat(threat); } catch { }
+            }
+        }
+
+        /// <summary>
+        /// Examines at most 80 named entries and about 48 MiB of decompressed data. It returns at
+        /// most one summary detection, for the first entry that matches.
+        /// </summary>
+        private List<Detection> InspectArchive(string path)
+        {
+            List<Detection> found = new List<Detection>();
+            try
+            {
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read,
+                    FileShare.Read | FileShare.Write | FileShare.Delete))
+                using (ZipArchive zip = new ZipArchive(fs, ZipArchiveMode.Read))
+                {
+                    int inspected = 0;
+                    long bytesRead = 0;
+                    // The byte budget is checked only before each entry, so the total can pass 48
+                    // MiB by up to one entry's read.
+                    for (int i = 0; i < zip.Entries.Count && inspected < 80 && bytesRead < 48L * 1024 * 1024; i++)
+                    {
+                        if (_cancelled) break;
+                        ZipArchiveEntry entry = zip.Entries[i];
+                        // Directory entries have an empty Name and do not count toward the 80.
+                        if (string.IsNullOrEmpty(entry.Name)) continue;
+                        inspected++;
+
+                        string entryName = entry.Name;
+                        string entryExt = Path.GetExtension(entryName).ToLowerInvariant();
+
+                        // Entries carry no real folder depth or attributes, so they are judged at
+                        // depth 1 with Normal.
+                        List<Detection> entryDet = _database.AnalyzeName(entryName, path, 1, FileAttributes.Normal);
+                        List<Detection> collected = new List<Detection>();
+                        AddAll(collected, entryDet);
+
+                        // The declared Length is checked first, and the read loop also stops at 4
+                        // MiB regardless of that value.
+                        if (entry.Length > 0 && entry.Length <= 4L * 1024 * 1024 && _database.IsContentCandidate(entryExt))
+                        {
+                            try
+                            {
+                                using (Stream s = entry.Open())
+                                using (MemoryStream ms = new MemoryStream())
+                                {
+                                    byte[] buf = new byte[32768];
+                                    int r;
+                                    while ((r = s.Read(buf, 0, buf.Length)) > 0)
+                                    {
+                                        ms.Write(buf, 0, r);
+                                        bytesRead += r;
+                                        if (ms.Length >= 4L * 1024 * 1024) break;
+                                    }
+                                    string entryText = DecodeText(ms.ToArray());
+                                    AddAll(collected, _database.AnalyzeContent(entryExt, entryText));
+                                }
+                            }
+                            catch { }
+                        }
+
+                        if (collected.Count > 0)
+                        {
+                            // Starts at Medium, so a match rated lower is still reported as
+                            // Medium, while a higher one raises it.
+                            RiskLevel risk = RiskLevel.Medium;
+                            string names = "";
+                            for (int k = 0; k < collected.Count; k++)
+                            {
+                                if (collected[k].Risk > risk) risk = collected[k].Risk;
+                                if (k > 0) names += "；";
+                                names += collected[k].Name;
+                            }
+                            AddAll(found, new List<Detection>
+                            {
+                                new Detection("Archive.SuspiciousEntry", risk,
+                                    "ZIP 压缩包内发现可疑文件「" + entryName + "」（" + names + "），解压或运行前请谨慎。",
+                                    "压缩包分析")
+                            });
+                            break; // 一条即可
+                        }
+                    }
+                }
+            }
+            catch { }
+            return found;
+        }
+
+        /// <summary>
+        /// Root E:\ with E:\docs\a.exe gives docs\a.exe. A path outside the root, or one that
+        /// cannot be normalized, yields only the file name.
+        /// </summary>
+        internal static string MakeRelativePath(string root, string path)
+        {
+            try
+            {
+                string r = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+                string p = Path.GetFullPath(path);
+                if (p.StartsWith(r, StringComparison.OrdinalIgnoreCase))
+                    return p.Substring(r.Length);
+            }
+            catch { }
+            return Path.GetFileName(path);
+        }
+
+        /// <summary>
+        /// Adds only detections whose Name is not yet present, ignoring case; repeats within source
+        /// are dropped too. A null source adds nothing.
+        /// </summary>
+        private static void AddAll(List<Detection> target, List<Detection> source)
+        {
+            if (source == null) return;
+            for (int i = 0; i < source.Count; i++)
+            {
+                bool dup = false;
+                for (int j = 0; j < target.Count; j++)
+                {
+                    if (string.Equals(target[j].Name, source[i].Name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        dup = true;
                         break;
                     }
                 }
-                if (!duplicate)
-                {
-                    Detections.Add(detections[i]);
-                }
-            }
-
-            // This sorts the most severe detection first, treating larger RiskLevel values as more
-            // severe, as CountAtLeast also does. Risk, ThreatName and Category are all taken from
-            // that first entry. List.Sort is not stable, so detections of equal risk may change
-            // order.
-            Detections.Sort(delegate(Detection a, Detection b)
-            {
-                return b.Risk.CompareTo(a.Risk);
-            });
-
-            if (Detections.Count > 0)
-            {
-                Risk = Detections[0].Risk;
-                ThreatName = Detections[0].Name;
-                Category = Detections[0].Engine;
-                StringBuilder sb = new StringBuilder();
-                for (int i = 0; i < Detections.Count; i++)
-                {
-                    if (i > 0)
-                    {
-                        // Descriptions are joined in severity order with a full-width semicolon.
-                        sb.Append("；");
-                    }
-                    sb.Append(Detections[i].Description);
-                }
-                Description = sb.ToString();
-            }
-            else
-            {
-                // With no detections the threat still gets a name, category and text, so the list
-                // and the summary never show blanks.
-                Risk = RiskLevel.Info;
-                ThreatName = "Suspicious.File";
-                Category = "启发式";
-                Description = "文件存在可疑特征，建议进一步确认。";
+                if (!dup) target.Add(source[i]);
             }
         }
 
-        public string RiskText
+        private sealed class FileCandidate
         {
-            get { return Theme.RiskText(Risk); }
-        }
-
-        public string FriendlyName
-        {
-            get
-            {
-                return Detections.Count > 0 ? Detections[0].DisplayName : "可疑文件";
-            }
-        }
-
-        public string TechnicalName
-        {
-            get
-            {
-                if (Detections.Count == 0)
-                {
-                    return ThreatName;
-                }
-                if (Detections.Count == 1)
-                {
-                    return Detections[0].Name;
-                }
-                // For example, three detections give "Name  +2".
-                return Detections[0].Name + "  +" + (Detections.Count - 1);
-            }
-        }
-
-        public string DetectionSummary
-        {
-            get
-            {
-                if (Detections.Count == 0)
-                {
-                    return ThreatName;
-                }
-                if (Detections.Count == 1)
-                {
-                    return Detections[0].DisplayName;
-                }
-                return Detections[0].DisplayName + "  +" + (Detections.Count - 1);
-            }
-        }
-
-        public string StateText
-        {
-            get
-            {
-                switch (Action)
-                {
-                    case ThreatAction.Quarantined: return "已隔离";
-                    case ThreatAction.Ignored: return "已忽略";
-                    case ThreatAction.Failed: return "隔离失败";
-                    default: return "待处理";
-                }
-            }
-        }
-    }
-
-    /// <summary>
-    /// 扫描参数。
-    /// </summary>
-    internal sealed class ScanOptions
-    {
-        public bool Deep;
-        public bool ScanArchives = true;
-        public bool Heuristic = true;
-        public int MaxDepth = 3;
-        public int MaxFiles = 15000;
-        public int MaxContentBytes = 8 * 1024 * 1024;
-        public long MaxHashBytes = 64L * 1024 * 1024;
-        public List<string> ExcludedPaths = new List<string>();
-
-        /// <summary>
-        /// These values repeat the field defaults, so a change to the defaults does not alter this
-        /// preset.
-        /// </summary>
-        public static ScanOptions Quick()
-        {
-            return new ScanOptions
-            {
-                Deep = false,
-                MaxDepth = 3,
-                MaxFiles = 15000,
-                MaxContentBytes = 8 * 1024 * 1024
-            };
-        }
-
-        public static ScanOptions Full()
-        {
-            return new ScanOptions
-            {
-                Deep = true,
-                MaxDepth = int.MaxValue,
-                MaxFiles = 400000,
-                MaxContentBytes = 8 * 1024 * 1024
-            };
-        }
-
-        public string ModeText
-        {
-            get { return Deep ? "全面扫描" : "快速扫描"; }
-        }
-    }
-
-    /// <summary>
-    /// 实时进度快照。
-    /// </summary>
-    internal sealed class ScanProgress
-    {
-        public bool Indexing;
-        public int TotalFiles;
-        public int FilesScanned;
-        public int Directories;
-        public int Skipped;
-        public int ThreatCount;
-        public long BytesScanned;
-        public string Phase = "就绪";
-        public string CurrentPath = "";
-        public bool Completed;
-        public bool Cancelled;
-        public bool LimitReached;
-        public DateTime StartedAt;
-    }
-
-    /// <summary>
-    /// 扫描完成后返回的报告。
-    /// </summary>
-    internal sealed class ScanReport
-    {
-        public ScanTarget Target;
-        public ScanOptions Options;
-        public DateTime StartedAt;
-        public DateTime FinishedAt;
-        public int FilesScanned;
-        public int Directories;
-        public int Skipped;
-        public int TotalFiles;
-        public long BytesScanned;
-        public bool Cancelled;
-        public bool Completed;
-        public bool LimitReached;
-        public string Error;
-        public List<Threat> Threats = new List<Threat>();
-
-        public TimeSpan Duration
-        {
-            get
-            {
-                // While the scan runs, FinishedAt is still MinValue, so the duration is measured
-                // up to now.
-                DateTime end = FinishedAt == DateTime.MinValue ? DateTime.Now : FinishedAt;
-                return end - StartedAt;
-            }
-        }
-
-        public int ThreatCount { get { return Threats.Count; } }
-
-        /// <summary>
-        /// The threshold is inclusive: a threat at exactly risk counts.
-        /// </summary>
-        public int CountAtLeast(RiskLevel risk)
-        {
-            int count = 0;
-            for (int i = 0; i < Threats.Count; i++)
-            {
-                if (Threats[i].Risk >= risk)
-                {
-                    count++;
-                }
-            }
-            return count;
+            public string Path;
+            public int Depth;
         }
 
         /// <summary>
-        /// Only threats that are checked and still pending count. Quarantined, ignored and failed
-        /// ones are left out even while selected.
+        /// Returns up to limit bytes from the start, or fewer if the file is shorter or the stream
+        /// ends early. The share flags allow reading while another process holds the file open for
+        /// writing or deletion.
         /// </summary>
-        public int SelectedCount
+        private static byte[] ReadPrefix(string path, int limit)
         {
-            get
+            if (limit <= 0) return new byte[0];
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read,
+                FileShare.Read | FileShare.Write | FileShare.Delete))
             {
-                int count = 0;
-                for (int i = 0; i < Threats.Count; i++)
+                int len = (int)Math.Min(limit, fs.Length);
+                byte[] buf = new byte[len];
+                int read = 0;
+                while (read < len)
                 {
-                    if (Threats[i].Selected && Threats[i].Action == ThreatAction.Pending)
-                    {
-                        count++;
-                    }
+                    int r = fs.Read(buf, read, len - read);
+                    if (r <= 0) break;
+                    read += r;
                 }
-                return count;
+                if (read == len) return buf;
+                byte[] trimmed = new byte[read];
+                Array.Copy(buf, trimmed, read);
+                return trimmed;
             }
         }
-    }
 
-    /// <summary>
-    /// 精确哈希规则。
-    /// </summary>
-    internal sealed class HashSignature
-    {
-        public string Hash;
-        public string Name;
-        public RiskLevel Risk;
-        public string Description;
-
-        public HashSignature(string hash, string name, RiskLevel risk, string description)
+        internal static string DecodeText(byte[] bytes)
         {
-            Hash = hash;
-            Name = name;
-            Risk = risk;
-            Description = description;
-        }
-    }
+            if (bytes == null || bytes.Length == 0) return "";
+            // Latin-1 保留全部字节值，ASCII 关键字在其中连续存在
+            string latin;
+            try { latin = Encoding.GetEncoding(28591).GetString(bytes); }
+            catch { latin = Encoding.ASCII.GetString(bytes); }
 
-    /// <summary>
-    /// 文件名规则。
-    /// </summary>
-    internal sealed class NamePatternRule
-    {
-        public string Pattern;
-        public string Name;
-        public RiskLevel Risk;
-        public string Description;
+            // The same bytes are also decoded as UTF-16LE, so keywords stored as wide characters
+            // are found. For n bytes the result is about 1.5n characters.
+            string unicode;
+            try { unicode = Encoding.Unicode.GetString(bytes); }
+            catch { unicode = ""; }
 
-        public NamePatternRule(string pattern, string name, RiskLevel risk, string description)
-        {
-            Pattern = pattern;
-            Name = name;
-            Risk = risk;
-            Description = description;
+            return latin + "\n" + unicode;
         }
 
-        public bool Matches(string fileName)
+        private static string HashFile(string path)
         {
-            // An empty pattern or an empty name never matches, even a pattern of "*".
-            if (string.IsNullOrEmpty(Pattern) || string.IsNullOrEmpty(fileName))
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read,
+                FileShare.Read | FileShare.Write | FileShare.Delete))
+            using (SHA256 sha = SHA256.Create())
             {
-                return false;
+                return ToHex(sha.ComputeHash(fs));
             }
-            return Wildcard(Pattern, fileName);
         }
 
         /// <summary>
-        /// This is a case-insensitive glob match. '?' takes exactly one character and '*' takes any
-        /// run, including an empty one. On a mismatch after a '*', that star absorbs one more
-        /// character and matching resumes. Only the latest star is retried, which is enough for
-        /// glob patterns. For example, "*.pdf.exe" matches "Report.PDF.exe".
+        /// Returns an empty string rather than throwing when the file cannot be read.
         /// </summary>
-        private static bool Wildcard(string pattern, string text)
+        internal static string ComputeSha256(string path)
         {
-            int p = 0;
-            int t = 0;
-            int star = -1;
-            int match = 0;
-            while (t < text.Length)
-            {
-                if (p < pattern.Length && (pattern[p] == '?' || char.ToLowerInvariant(pattern[p]) == char.ToLowerInvariant(text[t])))
-                {
-                    p++;
-                    t++;
-                }
-                else if (p < pattern.Length && pattern[p] == '*')
-                {
-                    star = p;
-                    match = t;
-                    p++;
-                }
-                else if (star >= 0)
-                {
-                    p = star + 1;
-                    match++;
-                    t = match;
-                }
-                else
-                {
-                    return false;
-                }
-            }
-            // Trailing stars can match nothing, so "autorun*" matches "autorun".
-            while (p < pattern.Length && pattern[p] == '*')
-            {
-                p++;
-            }
-            return p == pattern.Length;
-        }
-    }
-
-    /// <summary>
-    /// 内容片段规则。
-    /// </summary>
-    internal sealed class ContentRule
-    {
-        public string Name;
-        public RiskLevel Risk;
-        public string Description;
-        public string[] Extensions;
-        public string[] AllOf;
-        public string[] AnyOf;
-
-        public ContentRule(string name, RiskLevel risk, string description, string[] extensions, string[] allOf, string[] anyOf)
-        {
-            Name = name;
-            Risk = risk;
-            Description = description;
-            Extensions = extensions;
-            AllOf = allOf;
-            AnyOf = anyOf;
+            try { return HashFile(path); }
+            catch { return ""; }
         }
 
         /// <summary>
-        /// An extension list that is null, empty or contains "*" accepts any file. Otherwise the
-        /// extension must equal an entry, ignoring case. Every AllOf fragment must occur, and when
-        /// AnyOf is non-empty at least one of its fragments must occur. With both lists empty, any
-        /// file with an accepted extension matches. text must not be null when either list has
-        /// entries.
+        /// Lowercase, two digits per byte; a SHA-256 digest gives 64 characters.
         /// </summary>
-        public bool Matches(string extension, string text)
+        internal static string ToHex(byte[] bytes)
         {
-            bool extOk = Extensions == null || Extensions.Length == 0;
-            if (!extOk)
-            {
-                for (int i = 0; i < Extensions.Length; i++)
-                {
-                    if (string.Equals(Extensions[i], "*", StringComparison.Ordinal)
-                        || string.Equals(Extensions[i], extension, StringComparison.OrdinalIgnoreCase))
-                    {
-                        extOk = true;
-                        break;
-                    }
-                }
-            }
-            if (!extOk)
-            {
-                return false;
-            }
-            if (AllOf != null)
-            {
-                for (int i = 0; i < AllOf.Length; i++)
-                {
-                    if (text.IndexOf(AllOf[i], StringComparison.OrdinalIgnoreCase) < 0)
-                    {
-                        return false;
-                    }
-                }
-            }
-            if (AnyOf != null && AnyOf.Length > 0)
-            {
-                bool hit = false;
-                for (int i = 0; i < AnyOf.Length; i++)
-                {
-                    if (text.IndexOf(AnyOf[i], StringComparison.OrdinalIgnoreCase) >= 0)
-                    {
-                        hit = true;
-                        break;
-                    }
-                }
-                if (!hit)
-                {
-                    return false;
-                }
-            }
-            return true;
+            if (bytes == null) return "";
+            StringBuilder sb = new StringBuilder(bytes.Length * 2);
+            for (int i = 0; i < bytes.Length; i++) sb.Append(bytes[i].ToString("x2"));
+            return sb.ToString();
         }
     }
 }
