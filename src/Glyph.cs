@@ -63,17 +63,17 @@ namespace Welraro.UsbScanner
                             }
                             break;
                         case "shield-check":
-                            using (GraphicsPath path2 = new GraphicsPath())
+                            using (GraphicsPath path = new GraphicsPath())
                             {
                                 // This repeats the "shield" outline point for point. Keep both in
                                 // step if the shield shape changes.
-                                path2.AddLine(12f, 2.6f, 20.2f, 5.5f);
-                                path2.AddLine(20.2f, 5.5f, 20.2f, 11.5f);
-                                path2.AddBezier(20.2f, 11.5f, 20.2f, 16.7f, 16.4f, 19.9f, 12f, 21.6f);
-                                path2.AddBezier(12f, 21.6f, 7.6f, 19.9f, 3.8f, 16.7f, 3.8f, 11.5f);
-                                path2.AddLine(3.8f, 11.5f, 3.8f, 5.5f);
-                                path2.CloseFigure();
-                                g.DrawPath(pen, path2);
+                                path.AddLine(12f, 2.6f, 20.2f, 5.5f);
+                                path.AddLine(20.2f, 5.5f, 20.2f, 11.5f);
+                                path.AddBezier(20.2f, 11.5f, 20.2f, 16.7f, 16.4f, 19.9f, 12f, 21.6f);
+                                path.AddBezier(12f, 21.6f, 7.6f, 19.9f, 3.8f, 16.7f, 3.8f, 11.5f);
+                                path.AddLine(3.8f, 11.5f, 3.8f, 5.5f);
+                                path.CloseFigure();
+                                g.DrawPath(pen, path);
                             }
                             // The check mark's two strokes share the point (11, 14.8), so the
                             // round join hides the seam.
@@ -81,13 +81,13 @@ namespace Welraro.UsbScanner
                             g.DrawLine(pen, 11f, 14.8f, 15.9f, 9.4f);
                             break;
                         case "scan":
-                            using (GraphicsPath path3 = new GraphicsPath())
+                            using (GraphicsPath path = new GraphicsPath())
                             {
                                 // GDI+ measures angles clockwise from the positive x axis. The arc
                                 // starts at 130° and ends at 410°, which is 50°, so the 80° gap
                                 // falls around the bottom of the circle.
-                                path3.AddArc(4f, 4f, 14f, 14f, 130f, 280f);
-                                g.DrawPath(pen, path3);
+                                path.AddArc(4f, 4f, 14f, 14f, 130f, 280f);
+                                g.DrawPath(pen, path);
                             }
                             g.DrawLine(pen, 16.8f, 2.8f, 16.8f, 8f);
                             g.DrawLine(pen, 16.8f, 8f, 11.6f, 8f);
@@ -99,12 +99,12 @@ namespace Welraro.UsbScanner
                             // The stem stops at 6.2, just under the filled triangle tip whose base
                             // sits at 6.5. This keeps the round cap from poking through the arrow.
                             g.DrawLine(pen, 12f, 16.8f, 12f, 6.2f);
-                            using (GraphicsPath path4 = new GraphicsPath())
+                            using (GraphicsPath path = new GraphicsPath())
                             {
-                                path4.AddLine(12f, 2.8f, 15.2f, 6.5f);
-                                path4.AddLine(15.2f, 6.5f, 8.8f, 6.5f);
-                                path4.CloseFigure();
-                                g.FillPath(brush, path4);
+                                path.AddLine(12f, 2.8f, 15.2f, 6.5f);
+                                path.AddLine(15.2f, 6.5f, 8.8f, 6.5f);
+                                path.CloseFigure();
+                                g.FillPath(brush, path);
                             }
                             g.DrawLine(pen, 12f, 12.2f, 8.1f, 9.7f);
                             g.DrawLine(pen, 8.1f, 9.7f, 8.1f, 8.1f);
@@ -117,30 +117,30 @@ namespace Welraro.UsbScanner
                         case "drive":
                             // Theme.Round returns a new path, and the using block disposes it
                             // after drawing. The same holds in every case below that calls it.
-                            using (GraphicsPath path5 = Theme.Round(new RectangleF(2.8f, 5.4f, 18.4f, 13.2f), 2.8f))
+                            using (GraphicsPath path = Theme.Round(new RectangleF(2.8f, 5.4f, 18.4f, 13.2f), 2.8f))
                             {
-                                g.DrawPath(pen, path5);
+                                g.DrawPath(pen, path);
                             }
                             g.DrawLine(pen, 2.8f, 14.2f, 21.2f, 14.2f);
                             g.FillEllipse(brush, 16.2f, 15.7f, 2.2f, 2.2f);
                             g.DrawLine(pen, 6.2f, 9.3f, 12.6f, 9.3f);
                             break;
                         case "folder":
-                            using (GraphicsPath path6 = new GraphicsPath())
+                            using (GraphicsPath path = new GraphicsPath())
                             {
-                                path6.AddLine(3.2f, 6.3f, 9.1f, 6.3f);
-                                path6.AddLine(9.1f, 6.3f, 11.2f, 8.8f);
-                                path6.AddLine(11.2f, 8.8f, 20.8f, 8.8f);
-                                path6.AddLine(20.8f, 8.8f, 20.8f, 19.2f);
-                                path6.AddLine(20.8f, 19.2f, 3.2f, 19.2f);
-                                path6.CloseFigure();
-                                g.DrawPath(pen, path6);
+                                path.AddLine(3.2f, 6.3f, 9.1f, 6.3f);
+                                path.AddLine(9.1f, 6.3f, 11.2f, 8.8f);
+                                path.AddLine(11.2f, 8.8f, 20.8f, 8.8f);
+                                path.AddLine(20.8f, 8.8f, 20.8f, 19.2f);
+                                path.AddLine(20.8f, 19.2f, 3.2f, 19.2f);
+                                path.CloseFigure();
+                                g.DrawPath(pen, path);
                             }
                             break;
                         case "quarantine":
-                            using (GraphicsPath path7 = Theme.Round(new RectangleF(3.2f, 3.2f, 17.6f, 17.6f), 3.2f))
+                            using (GraphicsPath path = Theme.Round(new RectangleF(3.2f, 3.2f, 17.6f, 17.6f), 3.2f))
                             {
-                                g.DrawPath(pen, path7);
+                                g.DrawPath(pen, path);
                             }
                             g.DrawLine(pen, 8.2f, 8.2f, 15.8f, 15.8f);
                             g.DrawLine(pen, 15.8f, 8.2f, 8.2f, 15.8f);
@@ -183,12 +183,12 @@ namespace Welraro.UsbScanner
                             g.DrawLine(pen, 5.6f, 12f, 18.4f, 12f);
                             break;
                         case "warning":
-                            using (GraphicsPath path8 = new GraphicsPath())
+                            using (GraphicsPath path = new GraphicsPath())
                             {
-                                path8.AddLine(12f, 3f, 21.4f, 19.8f);
-                                path8.AddLine(21.4f, 19.8f, 2.6f, 19.8f);
-                                path8.CloseFigure();
-                                g.DrawPath(pen, path8);
+                                path.AddLine(12f, 3f, 21.4f, 19.8f);
+                                path.AddLine(21.4f, 19.8f, 2.6f, 19.8f);
+                                path.CloseFigure();
+                                g.DrawPath(pen, path);
                             }
                             g.DrawLine(pen, 12f, 9f, 12f, 13.6f);
                             g.FillEllipse(brush, 11.1f, 16.1f, 1.8f, 1.8f);
@@ -198,9 +198,9 @@ namespace Welraro.UsbScanner
                             g.DrawLine(pen, 9.6f, 6.8f, 9.6f, 4.2f);
                             g.DrawLine(pen, 9.6f, 4.2f, 14.4f, 4.2f);
                             g.DrawLine(pen, 14.4f, 4.2f, 14.4f, 6.8f);
-                            using (GraphicsPath path9 = Theme.Round(new RectangleF(6.2f, 6.8f, 11.6f, 13.6f), 2.2f))
+                            using (GraphicsPath path = Theme.Round(new RectangleF(6.2f, 6.8f, 11.6f, 13.6f), 2.2f))
                             {
-                                g.DrawPath(pen, path9);
+                                g.DrawPath(pen, path);
                             }
                             g.DrawLine(pen, 10f, 10.3f, 10f, 16.8f);
                             g.DrawLine(pen, 14f, 10.3f, 14f, 16.8f);
@@ -227,19 +227,18 @@ namespace Welraro.UsbScanner
                             g.DrawLine(pen, 19.6f, 19.6f, 19.6f, 16.6f);
                             break;
                         case "play":
-                            using (GraphicsPath path10 = new GraphicsPath())
+                            using (GraphicsPath path = new GraphicsPath())
                             {
-                                path10.AddLine(8.2f, 5.2f, 18.2f, 12f);
-                                path10.AddLine(18.2f, 12f, 8.2f, 18.8f);
-                                path10.CloseFigure();
-                                g.FillPath(brush, path10);
+                                path.AddLine(8.2f, 5.2f, 18.2f, 12f);
+                                path.AddLine(18.2f, 12f, 8.2f, 18.8f);
+                                path.CloseFigure();
+                                g.FillPath(brush, path);
                             }
                             break;
                         case "stop":
-                            using (GraphicsPath path11 = Theme.Round(new RectangleF(6.2f, 6.2f, 11.6f, 11.6f), 1.8f))
-                            using (SolidBrush b = new SolidBrush(color))
+                            using (GraphicsPath path = Theme.Round(new RectangleF(6.2f, 6.2f, 11.6f, 11.6f), 1.8f))
                             {
-                                g.FillPath(b, path11);
+                                g.FillPath(brush, path);
                             }
                             break;
                         case "database":
@@ -253,9 +252,9 @@ namespace Welraro.UsbScanner
                             g.DrawArc(pen, 4f, 11.9f, 16f, 4.2f, 0f, 180f);
                             break;
                         case "lock":
-                            using (GraphicsPath path12 = Theme.Round(new RectangleF(4.6f, 10.2f, 14.8f, 10.6f), 2.4f))
+                            using (GraphicsPath path = Theme.Round(new RectangleF(4.6f, 10.2f, 14.8f, 10.6f), 2.4f))
                             {
-                                g.DrawPath(pen, path12);
+                                g.DrawPath(pen, path);
                             }
                             // The arc starts at 180° and sweeps 180°, which gives the upper half
                             // of the circle as the shackle. Its ends at y 8.4 fall inside the
@@ -264,14 +263,14 @@ namespace Welraro.UsbScanner
                             g.FillEllipse(brush, 11.1f, 14.2f, 1.8f, 1.8f);
                             break;
                         case "file":
-                            using (GraphicsPath path13 = new GraphicsPath())
+                            using (GraphicsPath path = new GraphicsPath())
                             {
-                                path13.AddLine(5.2f, 2.8f, 13.4f, 2.8f);
-                                path13.AddLine(13.4f, 2.8f, 18.6f, 8f);
-                                path13.AddLine(18.6f, 8f, 18.6f, 21.2f);
-                                path13.AddLine(18.6f, 21.2f, 5.2f, 21.2f);
-                                path13.CloseFigure();
-                                g.DrawPath(pen, path13);
+                                path.AddLine(5.2f, 2.8f, 13.4f, 2.8f);
+                                path.AddLine(13.4f, 2.8f, 18.6f, 8f);
+                                path.AddLine(18.6f, 8f, 18.6f, 21.2f);
+                                path.AddLine(18.6f, 21.2f, 5.2f, 21.2f);
+                                path.CloseFigure();
+                                g.DrawPath(pen, path);
                             }
                             g.DrawLine(pen, 13.2f, 2.8f, 13.2f, 8.2f);
                             g.DrawLine(pen, 13.2f, 8.2f, 18.6f, 8.2f);
@@ -287,9 +286,9 @@ namespace Welraro.UsbScanner
                             g.DrawLine(pen, 19.4f, 12f, 14.2f, 17.2f);
                             break;
                         case "zip":
-                            using (GraphicsPath path14 = Theme.Round(new RectangleF(5f, 3f, 14f, 18f), 2.2f))
+                            using (GraphicsPath path = Theme.Round(new RectangleF(5f, 3f, 14f, 18f), 2.2f))
                             {
-                                g.DrawPath(pen, path14);
+                                g.DrawPath(pen, path);
                             }
                             // This draws five zipper teeth at y = 6.2, 8.6, 11.0, 13.4 and 15.8.
                             // Even rows are thin strokes and odd rows are filled bars, and the

@@ -1487,23 +1487,23 @@ namespace Welraro.UsbScanner
             // order stable between refreshes.
             _drives.Sort(delegate(ScanTarget a, ScanTarget b) { return string.Compare(a.DriveLetter, b.DriveLetter, StringComparison.OrdinalIgnoreCase); });
 
-            for (int i2 = 0; i2 < _drives.Count; i2++)
+            for (int i = 0; i < _drives.Count; i++)
             {
                 // A drive counts as inserted when its root was not present at the previous
                 // refresh. For example, if E: was known and E: and F: are now ready, only F: is
                 // inserted.
-                if (!firstRefresh && !_knownDriveRoots.Contains(_drives[i2].RootPath))
+                if (!firstRefresh && !_knownDriveRoots.Contains(_drives[i].RootPath))
                 {
-                    inserted.Add(_drives[i2]);
+                    inserted.Add(_drives[i]);
                 }
             }
 
             // The known set is rebuilt from this refresh, so a drive that is removed and inserted
             // again counts as new on its next appearance.
             _knownDriveRoots.Clear();
-            for (int i3 = 0; i3 < _drives.Count; i3++)
+            for (int i = 0; i < _drives.Count; i++)
             {
-                _knownDriveRoots.Add(_drives[i3].RootPath);
+                _knownDriveRoots.Add(_drives[i].RootPath);
             }
             _driveScanInitialized = true;
 

@@ -59,7 +59,7 @@ namespace Welraro.UsbScanner
                 {
                     return 0;
                 }
-                return Math.Max(0, Math.Min(1, (double)(TotalSize - FreeSpace) / (double)TotalSize));
+                return Math.Max(0, Math.Min(1, (double)(TotalSize - FreeSpace) / TotalSize));
             }
         }
 
