@@ -727,7 +727,7 @@ namespace Welraro.UsbScanner
 
             Label name = MakeLabel("本地病毒库", Theme.F(12.5f, FontStyle.Bold), Theme.Ink, new Rectangle(88, 20, 320, 26), Theme.Card);
             summary.Controls.Add(name);
-            _dbVersion = MakeLabel("2026.11.15 · 已启用", Theme.F(9f, FontStyle.Bold), Theme.Accent, new Rectangle(88, 46, 320, 20), Theme.Card);
+            _dbVersion = MakeLabel(SignatureDatabase.Version + " · 已启用", Theme.F(9f, FontStyle.Bold), Theme.Accent, new Rectangle(88, 46, 320, 20), Theme.Card);
             summary.Controls.Add(_dbVersion);
 
             Label text = MakeWrapLabel("名称、行为、快捷方式、压缩包与 SHA256 哈希在本机完成比对。扫描只读，不会运行或修改文件。", Theme.F(8f), Theme.Muted, new Rectangle(22, 84, 560, 42), Theme.Card);
@@ -947,7 +947,7 @@ namespace Welraro.UsbScanner
 
             Label verTitle = MakeLabel("版本信息", Theme.F(7.8f, FontStyle.Bold), Theme.Faint, new Rectangle(28, 198, 100, 18), Theme.Card);
             brand.Controls.Add(verTitle);
-            Label verInfo = MakeWrapLabel("程序版本：1.0.0.0\r\n病毒库版本：2026.11.15\r\n运行环境：" + Theme.WindowsName() + "\r\n运行方式：本地单文件，不联网", Theme.F(8.1f), Theme.Muted, new Rectangle(28, 220, 304, 84), Theme.Card);
+            Label verInfo = MakeWrapLabel("程序版本：1.0.0.0\r\n病毒库版本：" + SignatureDatabase.Version + "\r\n运行环境：" + Theme.WindowsName() + "\r\n运行方式：本地单文件，不联网", Theme.F(8.1f), Theme.Muted, new Rectangle(28, 220, 304, 84), Theme.Card);
             brand.Controls.Add(verInfo);
 
             Label dataTitle = MakeLabel("本地数据", Theme.F(7.8f, FontStyle.Bold), Theme.Faint, new Rectangle(28, 308, 100, 18), Theme.Card);
@@ -1281,7 +1281,7 @@ namespace Welraro.UsbScanner
             }
             Glyph.Draw(e.Graphics, "database", new RectangleF(826, 17, 20, 20), Color.FromArgb(164, 230, 221), 1.7f);
             Theme.Text(e.Graphics, "本地病毒库", Theme.F(8.2f, FontStyle.Bold), Color.FromArgb(205, 233, 229), new RectangleF(852, 6, 150, 18), StringAlignment.Near, StringAlignment.Center);
-            Theme.Text(e.Graphics, "2026.11.15", Theme.F(10.8f, FontStyle.Bold), Color.White, new RectangleF(852, 23, 150, 21), StringAlignment.Near, StringAlignment.Center);
+            Theme.Text(e.Graphics, SignatureDatabase.Version, Theme.F(10.8f, FontStyle.Bold), Color.White, new RectangleF(852, 23, 150, 21), StringAlignment.Near, StringAlignment.Center);
             // The rule count is read on every paint. RefreshDatabasePage calls Invalidate, so an
             // import shows up here.
             Theme.Text(e.Graphics, _database.TotalRuleCount + " 条特征 · 已启用", Theme.F(8.2f), Color.FromArgb(214, 240, 236), new RectangleF(852, 44, 168, 18), StringAlignment.Near, StringAlignment.Center);
@@ -1342,7 +1342,7 @@ namespace Welraro.UsbScanner
             Theme.FillRound(g, r, 12, Color.FromArgb(9, 71, 69));
             Glyph.Draw(g, "database", new RectangleF(28, 576, 20, 20), Color.FromArgb(160, 226, 217), 1.7f);
             Theme.Text(g, "本地病毒库", Theme.F(8f, FontStyle.Bold), Color.FromArgb(190, 222, 218), new RectangleF(54, 572, 120, 20), StringAlignment.Near, StringAlignment.Center);
-            Theme.Text(g, "2026.11.15", Theme.F(12f, FontStyle.Bold), Color.White, new RectangleF(28, 595, 146, 24), StringAlignment.Near, StringAlignment.Center);
+            Theme.Text(g, SignatureDatabase.Version, Theme.F(12f, FontStyle.Bold), Color.White, new RectangleF(28, 595, 146, 24), StringAlignment.Near, StringAlignment.Center);
             Theme.Text(g, _database.TotalRuleCount + " 条特征规则", Theme.F(8f), Color.FromArgb(199, 231, 226), new RectangleF(28, 620, 146, 20), StringAlignment.Near, StringAlignment.Center);
             using (Pen div = new Pen(Color.FromArgb(42, 255, 255, 255), 1))
             {
@@ -2513,7 +2513,7 @@ namespace Welraro.UsbScanner
             {
                 return;
             }
-            _dbVersion.Text = "2026.11.15 · 已启用";
+            _dbVersion.Text = SignatureDatabase.Version + " · 已启用";
             _dbTotal.Text = _database.TotalRuleCount + " 条";
             _dbName.Text = _database.NameRuleCount + " 条";
             _dbBehavior.Text = _database.BehaviorRuleCount + " 条";
@@ -2822,7 +2822,7 @@ namespace Welraro.UsbScanner
             {
                 return;
             }
-            _aboutDbValue.Text = "2026.11.15";
+            _aboutDbValue.Text = SignatureDatabase.Version;
             _aboutRuleValue.Text = _database.TotalRuleCount + " 条";
             _aboutHashValue.Text = _database.HashCount + " 条";
             _aboutEngineValue.Text = "名称 + 内容 + 行为 + 哈希";

@@ -40,7 +40,7 @@ namespace Welraro.UsbScanner
             Theme.Prepare(e.Graphics);
             if (_hover)
             {
-                Color background = IsClose ? Color.FromArgb(190, 53, 57) : Color.FromArgb(22, 105, 102);
+                Color background = IsClose ? Theme.Danger : Color.FromArgb(22, 105, 102);
                 Theme.FillRound(e.Graphics, new RectangleF(0, 0, Width, Height), 7, background);
             }
             // The 14 px glyph is centred. At the default 38×28 it starts at (12, 7).
