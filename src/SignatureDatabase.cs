@@ -86,7 +86,7 @@ namespace Welraro.UsbScanner
             foreach (string s in system) _rootSystemNames.Add(s);
 
             // 常见诱导性命名
-            string[] luresLocal = {
+            string[] lures = {
                 "照片","我的照片","相册","图片","视频","电影","重要文件","重要资料","资料","文件","文档",
                 "备份","优盘","U盘","优盘文件","U盘文件","新建文件夹","简历","合同","发票","订单","成绩单",
                 "通讯录","照片集","我的文档","我的视频","我的音乐","学习资料","工作资料","客户资料",
@@ -95,7 +95,7 @@ namespace Welraro.UsbScanner
                 "工具","破解","激活","报价单","对账单","投标文件","项目资料","身份证","银行卡",
                 "密码","私密照片","公司资料"
             };
-            foreach (string s in luresLocal) _lureNames.Add(s);
+            foreach (string s in lures) _lureNames.Add(s);
 
             // 可执行文件的扩展名
             string[] exec = {".exe",".scr",".com",".pif",".bat",".cmd",".vbs",".vbe",".js",".jse",".wsf",".wsh",".hta",".lnk",".ps1",".reg"};
